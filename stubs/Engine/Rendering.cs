@@ -101,18 +101,25 @@ namespace UnityEngine.UI
         public float referencePixelsPerUnit { get; set; } = 100f;
     }
 
-    public class Text : Behaviour
+    /// <summary>
+    /// Both texts derive from it, as in Unity; here it holds their text, which it prints in place
+    /// of the screen.
+    /// </summary>
+    public class MaskableGraphic : Behaviour
     {
         private string _text;
-
-        public Font font { get; set; }
-        public int fontSize { get; set; }
 
         public string text
         {
             get => _text;
             set => Console.WriteLine("[screen] " + (_text = value));
         }
+    }
+
+    public class Text : MaskableGraphic
+    {
+        public Font font { get; set; }
+        public int fontSize { get; set; }
     }
 }
 
@@ -122,17 +129,9 @@ namespace TMPro
     {
     }
 
-    public class TextMeshProUGUI : Behaviour
+    public class TextMeshProUGUI : UnityEngine.UI.MaskableGraphic
     {
-        private string _text;
-
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; }
-
-        public string text
-        {
-            get => _text;
-            set => Console.WriteLine("[screen] " + (_text = value));
-        }
     }
 }
