@@ -272,8 +272,6 @@ namespace Peak4KScreenshot
 
             // ---- 写盘：IO 放到后台线程，避免 4K PNG 同步写入卡死 Unity ----
             Cleanup(rt, readback);
-            var localOutW = outW;
-            var localOutH = outH;
             // The coroutine ends here without waiting. On success, onDone fires later from the
             // dispatcher queue, not inside the coroutine.
             Task.Run(() =>
@@ -294,8 +292,8 @@ namespace Peak4KScreenshot
                 }
 
                 CaptureResult result = writeError == null
-                    ? new CaptureResult(true, finalPath, localOutW, localOutH, null)
-                    : new CaptureResult(false, null, localOutW, localOutH, Lang.Get("Failed to write the file: " + writeError, "写盘失败：" + writeError));
+                    ? new CaptureResult(true, finalPath, outW, outH, null)
+                    : new CaptureResult(false, null, outW, outH, Lang.Get("Failed to write the file: " + writeError, "写盘失败：" + writeError));
 
                 // The result is handed back through the main-thread queue, so logging and onDone
                 // do not run on the worker thread.
