@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -109,7 +111,7 @@ namespace Peak4KScreenshot
             // restore and cleanup.
             RenderTexture rt = null;
             Texture2D readback = null;
-            System.Collections.Generic.List<HudController.CanvasState> hudStates = null;
+            List<HudController.CanvasState> hudStates = null;
             QualityBoost.Restore qualityRestore = null;
             string failure = null;
 
@@ -336,14 +338,14 @@ namespace Peak4KScreenshot
                 if (cameraType != null)
                 {
                     var instanceField = cameraType.GetField("instance",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                        BindingFlags.Public | BindingFlags.Static);
                     object mc = instanceField?.GetValue(null);
                     if (mc != null)
                     {
                         var camField = cameraType.GetField("cam",
-                            System.Reflection.BindingFlags.Public |
-                            System.Reflection.BindingFlags.NonPublic |
-                            System.Reflection.BindingFlags.Instance);
+                            BindingFlags.Public |
+                            BindingFlags.NonPublic |
+                            BindingFlags.Instance);
                         // The explicit `c != null` uses Unity's null check, so a destroyed camera
                         // falls through to Camera.main.
                         if (camField?.GetValue(mc) is Camera c && c != null)

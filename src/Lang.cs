@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using UnityEngine;
 
 namespace Peak4KScreenshot
@@ -27,7 +28,7 @@ namespace Peak4KScreenshot
                 if (t != null)
                 {
                     var field = t.GetField("CURRENT_LANGUAGE",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                        BindingFlags.Public | BindingFlags.Static);
                     if (field != null)
                     {
                         object val = field.GetValue(null);
