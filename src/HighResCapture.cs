@@ -301,12 +301,20 @@ namespace Peak4KScreenshot
                 // do not run on the worker thread.
                 UnityMainThreadDispatcher.Enqueue(() =>
                 {
-                    Log.Info(result.Success
-                        ? Lang.Get($"Screenshot saved: {result.FilePath} ({result.Width}x{result.Height})", $"截图已保存：{result.FilePath} ({result.Width}x{result.Height})")
-                        : Lang.Get("Capture failed: " + result.Error, "截图失败：" + result.Error));
+                    Log.Info(Describe(result));
                     onDone?.Invoke(result);
                 });
             });
+        }
+
+        /// <summary>
+        /// The message that tells the player where the screenshot went or why it failed.
+        /// </summary>
+        internal static string Describe(CaptureResult result)
+        {
+            return result.Success
+                ? Lang.Get($"Screenshot saved: {result.FilePath} ({result.Width}x{result.Height})", $"截图已保存：{result.FilePath} ({result.Width}x{result.Height})")
+                : Lang.Get("Capture failed: " + result.Error, "截图失败：" + result.Error);
         }
 
         /// <summary>

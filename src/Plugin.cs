@@ -63,9 +63,7 @@ namespace Peak4KScreenshot
         private void OnDone(CaptureResult result)
         {
             _capturing = false;
-            Notification.Show(result.Success
-                ? Lang.Get($"Screenshot saved: {result.FilePath} ({result.Width}x{result.Height})", $"截图已保存：{result.FilePath} ({result.Width}x{result.Height})")
-                : Lang.Get("Capture failed: " + result.Error, "截图失败：" + result.Error));
+            Notification.Show(HighResCapture.Describe(result));
         }
     }
 }
